@@ -17,7 +17,7 @@ namespace GenomeTools
         /// <summary>
         /// A token that starts with -, / or -- and is followed by a letter or digit opens a key.
         /// Without = or :, the next plain token becomes its value. A key token that follows another
-        /// key replaces the pending one, and the earlier key is dropped.
+        /// key still waiting for its value keeps the earlier key as a flag.
         /// </summary>
         private void Parse(string[] args)
         {
@@ -32,6 +32,8 @@ namespace GenomeTools
                 // Normalize Unix-style args (e.g., -host, --host → host)
                 if (Regex.IsMatch(current, @"^[-/]{1,2}[a-zA-Z0-9]+"))
                 {
+                    if (lastKey != null)
+                        _flags.Add(lastKey);
                     // Only the first = or : splits the token, so "-variant=chr9:1:G:A" keeps
                     // "chr9:1:G:A" whole as the value.
                     if (current.Contains('=') || current.Contains(':'))

@@ -68,6 +68,8 @@ namespace GenomeTools
             string action = clargs.GetValue("action");
             string apiKey = clargs.GetValue("api");
             string url = clargs.GetValue("url");
+            AlphaGenomeHelper.APIKEY = apiKey ?? "";
+            AlphaGenomeHelper.AlphaGenomeUrl = url ?? "";
 
             if(action != null)
             {
@@ -80,9 +82,6 @@ namespace GenomeTools
                     string outputtype = clargs.GetValue("outputtype");
                     string strand = clargs.GetValue("strand");
                     string clargVariant = clargs.GetValue("variant");
-
-                    AlphaGenomeHelper.APIKEY = apiKey ?? "";
-                    AlphaGenomeHelper.AlphaGenomeUrl = url ?? "";
 
                     List<OntologyTerm> ontologies = new List<OntologyTerm>();
                     if (ontos != null)

@@ -75,7 +75,7 @@ public static class DnaModelReflection {
           "cGxlEhgKC2d0ZXhfdGlzc3VlGAQgASgJSACIAQFCDgoMX2d0ZXhfdGlzc3Vl",
           "ImEKEUp1bmN0aW9uc01ldGFkYXRhEkwKCG1ldGFkYXRhGAEgAygLMjouZ29v",
           "Z2xlLmdkbS5nZG1zY2llbmNlLmFscGhhZ2Vub21lLnYxbWFpbi5KdW5jdGlv",
-          "bk1ldGFkYXRhIoYCCglUcmFja0RhdGESQAoTelvinoFsdWVzGAEgASgLMjAuZ29v",
+          "bk1ldGFkYXRhIoYCCglUcmFja0RhdGESQAoGdmFsdWVzGAEgASgLMjAuZ29v",
           "Z2xlLmdkbS5nZG1zY2llbmNlLmFscGhhZ2Vub21lLnYxbWFpbi5UZW5zb3IS",
           "SQoIbWV0YWRhdGEYAiADKAsyNy5nb29nbGUuZ2RtLmdkbXNjaWVuY2UuYWxw",
           "aGFnZW5vbWUudjFtYWluLlRyYWNrTWV0YWRhdGESFwoKcmVzb2x1dGlvbhgD",
