@@ -130,7 +130,7 @@ namespace BioSupport.AlphaGenome
 
     public class WindowsVersionInfo
     {
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OSVERSIONINFOEX
         {
             public int dwOSVersionInfoSize;
@@ -154,7 +154,7 @@ namespace BioSupport.AlphaGenome
         {
             var versionInfo = new OSVERSIONINFOEX();
             // The size field has to be set before the call. Marshal.SizeOf counts the 128-char
-            // ByValTStr in its marshalled width.
+            // ByValTStr in its marshalled width, two bytes a char as RtlGetVersion writes it.
             versionInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
 
             // A zero return means success. Any other return throws instead of handing back a
