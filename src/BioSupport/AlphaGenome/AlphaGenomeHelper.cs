@@ -17,11 +17,11 @@ namespace BioSupport.AlphaGenome
     public class AlphaGenomeOutputType
     {
         public string CellTypeSpecific;
-        public Google.Telvino.Gdmscience.Alphagenome.V1Main.OutputType Type;
+        public OutputType Type;
         public string Name;
         public string Detail;        
         public string MetadataIdentifier;
-        public Google.Telvino.Gdmscience.Alphagenome.V1Main.OutputMetadata Metadata;
+        public OutputMetadata Metadata;
         public override string ToString()
         {
             return Name;
@@ -29,7 +29,7 @@ namespace BioSupport.AlphaGenome
     }
     public class AlphaGenomeOntologyName
     {
-        public Google.Telvino.Gdmscience.Alphagenome.V1Main.OntologyTerm Ontology;
+        public OntologyTerm Ontology;
         public string Name;
         public override string ToString()
         {
@@ -119,7 +119,7 @@ namespace BioSupport.AlphaGenome
 
     public static class ToStringExtensions
     {
-        public static string ToDisplayString(this Google.Telvino.Gdmscience.Alphagenome.V1Main.Interval interval)
+        public static string ToDisplayString(this Interval interval)
         {
             // Length is End minus Start, so chr9:100-250 shows Length=150 with no extra base added
             // for either end.
